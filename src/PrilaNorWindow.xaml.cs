@@ -64,6 +64,7 @@ namespace jp.torlatix.app.tunnel
 			};
 
 			Manager = new TransferManager();
+			TransferProfileListView.ItemsSource = Manager.TransferInformationList;
 
 			//接続失敗はライブラリの方が判断する
 			Manager.ConnectionFailed += (ti, message) => MessageBox.Show(string.Format("{0}の接続に失敗しました。{1}", ti.Name, message));

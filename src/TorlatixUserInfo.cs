@@ -77,7 +77,7 @@ namespace jp.torlatix.app.tunnel
 				};
 				// The library calls back on its own thread, so the dialog has to be created and
 				// shown on the UI dispatcher. Invoke blocks until the user answers.
-				return (bool)App.Current.Dispatcher.Invoke(r);
+				return invokeDialog(r);
 			}
 			else
 			{
@@ -121,7 +121,7 @@ namespace jp.torlatix.app.tunnel
 						return false;
 					}
 				};
-				return (bool)App.Current.Dispatcher.Invoke(r);
+				return invokeDialog(r);
 			}
 			else
 			{
@@ -212,7 +212,15 @@ namespace jp.torlatix.app.tunnel
 					return false;
 				}
 			};
-			return (bool)App.Current.Dispatcher.Invoke(r);
+			return invokeDialog(r);
+        }
+
+        /// <summary>
+        /// Shows a dialog on the UI dispatcher. Kept apart so that a saved answer never needs WPF loaded.
+        /// </summary>
+        private static bool invokeDialog(Func<bool> r)
+        {
+            return (bool)App.Current.Dispatcher.Invoke(r);
         }
 
         public void showMessage(string message)

@@ -175,6 +175,7 @@ namespace jp.torlatix.app.tunnel.setting
             var instance = new PrilaNorSettingManager();
             instance.DisplaySetting = this.DisplaySetting.copy();
             instance.TransferProfileSetting = this.TransferProfileSetting.copy();
+            instance.isDisplaySettingLoaded = instance.isTransferProfileSettingLoaded = true;
             return instance;
         }
         /// <summary>
