@@ -30,10 +30,11 @@ namespace jp.torlatix.app.tunnel.tests
             return manager.TransferInformationList.Single(ti => ti.Profile == profile);
         }
 
-        private static void waitWhileConnecting(TransferInformation ti)
+        /// <summary>Waits for the worker thread of connect, at most 30 seconds.</summary>
+        private static void waitFor(Func<bool> done)
         {
             var watch = Stopwatch.StartNew();
-            while (ti.State == State.接続中 && watch.Elapsed < TimeSpan.FromSeconds(30))
+            while (!done() && watch.Elapsed < TimeSpan.FromSeconds(30))
             {
                 Thread.Sleep(50);
             }
@@ -69,7 +70,7 @@ namespace jp.torlatix.app.tunnel.tests
 
             manager.connect(ti);
             Assert.Throws<PrilaNorException>(() => manager.edit(ti));
-            waitWhileConnecting(ti);
+            waitFor(() => ti.State != State.接続中);
             Assert.Null(failure);
             Assert.Equal(State.接続済み, ti.State);
             Assert.Throws<PrilaNorException>(() => manager.connect(ti));
@@ -102,10 +103,29 @@ namespace jp.torlatix.app.tunnel.tests
             manager.ConnectionFailed += (t, message) => failure = message;
 
             manager.connect(ti);
-            waitWhileConnecting(ti);
+            waitFor(() => failure != null);
 
             Assert.Equal(State.接続失敗, ti.State);
             Assert.NotNull(failure);
+        }
+
+        [Fact]
+        public void connect_without_an_answered_prompt_stops_instead_of_failing()
+        {
+            var profile = Fixture.profile("認証なし", "rsa_3des.sshcom", null);
+            profile.isPublicKeyAuthType = false;
+            TransferManager manager;
+            var ti = newManager(profile, out manager);
+            string failure = null, stopped = null;
+            manager.ConnectionFailed += (t, message) => failure = message;
+            manager.OperationStopped += (t, message) => stopped = message;
+
+            manager.connect(ti);
+            waitFor(() => stopped != null || failure != null);
+
+            Assert.Equal(State.未接続, ti.State);
+            Assert.NotNull(stopped);
+            Assert.Null(failure);
         }
 
         [Fact]
