@@ -85,7 +85,7 @@ namespace jp.torlatix.app.tunnel.ssh
                 }
                 // When the file ends inside a continued comment, line is null here and Append adds
                 // nothing.
-                strBrdr.Append(line);
+                strBrdr.Append(line == null ? null : tmpStr);
                 this.Comment = strBrdr.ToString();
 
                 //秘密鍵本体を下部で加工して取得。
@@ -250,9 +250,9 @@ namespace jp.torlatix.app.tunnel.ssh
                     this.RSAParameters = new RSAParameters
                     {
                         Exponent = rsaNExp,
-                        D = rsaDPExp,
+                        D = padLeft(rsaDPExp, rsaE.Length),
                         Modulus = rsaE,
-                        InverseQ = rsaInQmbP,
+                        InverseQ = padLeft(rsaInQmbP, rsaP.Length),
                         P = rsaP,
                         Q = rsaQ
                     };
@@ -272,8 +272,11 @@ namespace jp.torlatix.app.tunnel.ssh
                     // and InverseQ. For example, D=7 and P=5 give DP=3.
                     this.RSAParameters.DP = (new BigInteger(dp) % (new BigInteger(p) - 1)).ToByteArray();
                     this.RSAParameters.DQ = (new BigInteger(dp) % (new BigInteger(q) - 1)).ToByteArray();
-                    // ToByteArray returns little-endian bytes, so the result is reversed back to
-                    // the big-endian order RSAParameters expects.
+                    // ToByteArray returns little-endian bytes, with a sign byte when the top bit is
+                    // set and no leading zeros, so each is cut or zero-filled to the length of P or Q
+                    // that the CSP needs, then reversed to the big-endian order RSAParameters expects.
+                    Array.Resize(ref this.RSAParameters.DP, rsaP.Length);
+                    Array.Resize(ref this.RSAParameters.DQ, rsaQ.Length);
                     Array.Reverse(this.RSAParameters.DP);
                     Array.Reverse(this.RSAParameters.DQ);
                 }
@@ -302,10 +305,10 @@ namespace jp.torlatix.app.tunnel.ssh
                     this.DSAParameters = new DSAParameters
                     {
                         P = dsaP,
-                        G = dsaG,
+                        G = padLeft(dsaG, dsaP.Length),
                         Q = dsaQ,
-                        Y = dsaY,
-                        X = dsaX
+                        Y = padLeft(dsaY, dsaP.Length),
+                        X = padLeft(dsaX, dsaQ.Length)
                     };
                 }
                 else
@@ -330,6 +333,16 @@ namespace jp.torlatix.app.tunnel.ssh
                 bytes = newIen;
             }
             return bytes;
+        }
+        /// <summary>
+        /// The file keeps each value without leading zero bytes, but the CSP wants the key's fixed
+        /// lengths, so the value is zero-filled on the left to the given length.
+        /// </summary>
+        private static byte[] padLeft(byte[] bytes, int length)
+        {
+            var padded = new byte[length];
+            Buffer.BlockCopy(bytes, 0, padded, length - bytes.Length, bytes.Length);
+            return padded;
         }
 
         /// <summary>
