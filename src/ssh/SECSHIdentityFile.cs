@@ -188,7 +188,7 @@ namespace jp.torlatix.app.tunnel.ssh
                         var hashedPass = provMD5.ComputeHash(tmp2, 0, pPhraseBin.Length + j);
                         Buffer.BlockCopy(hashedPass, 0, tmp, j, hashedPass.Length);
                         Buffer.BlockCopy(hashedPass, 0, tmp2, pPhraseBin.Length + j, hashedPass.Length);
-                        j += provMD5.HashSize / 8;
+                        j += outputMaxSize;
                     }
                     Buffer.BlockCopy(tmp, 0, crypt_key, 0, crypt_key.Length);
                     var tDES = new TripleDESCryptoServiceProvider();
@@ -232,46 +232,45 @@ namespace jp.torlatix.app.tunnel.ssh
                 byte[][] keyParameters;
                 if (this.SSHPublicKeyType == "ssh-rsa")
                 {
-                    var rsaNExp = keySSH.readMpintAsKeyParameter(); //指数部
-                    var rsaDPExp = keySSH.readMpintAsKeyParameter(); //指数部
-                    var rsaE = keySSH.readMpintAsKeyParameter(); //公開鍵RSA
-                    var rsaInQmbP = keySSH.readMpintAsKeyParameter(); //逆Q mod P
+                    var rsaE = keySSH.readMpintAsKeyParameter(); //指数部
+                    var rsaD = keySSH.readMpintAsKeyParameter(); //指数部
+                    var rsaN = keySSH.readMpintAsKeyParameter(); //公開鍵RSA
+                    var rsaInverseQ = keySSH.readMpintAsKeyParameter(); //逆Q mod P
                     var rsaQ = keySSH.readMpintAsKeyParameter(); //巨大素data部（２つ）
                     var rsaP = keySSH.readMpintAsKeyParameter(); //巨大素data部（２つ）
                     // This order (type, exponent, modulus) is the ssh-rsa public key blob layout,
-                    // so it must not change. The variable names do not match their roles; the
-                    // RSAParameters assignment below shows which value is which.
+                    // so it must not change.
                     keyParameters = new byte[][] {
                             Encoding.UTF8.GetBytes(this.SSHPublicKeyType),
-                            convertMpintPositive(rsaNExp.copy()),
-                            convertMpintPositive(rsaE.copy())
+                            convertMpintPositive(rsaE.copy()),
+                            convertMpintPositive(rsaN.copy())
                             //これらの順番は重要です。
                         };
                     this.RSAParameters = new RSAParameters
                     {
-                        Exponent = rsaNExp,
-                        D = padLeft(rsaDPExp, rsaE.Length),
-                        Modulus = rsaE,
-                        InverseQ = padLeft(rsaInQmbP, rsaP.Length),
+                        Exponent = rsaE,
+                        D = padLeft(rsaD, rsaN.Length),
+                        Modulus = rsaN,
+                        InverseQ = padLeft(rsaInverseQ, rsaP.Length),
                         P = rsaP,
                         Q = rsaQ
                     };
                     //特別版（SSH専用なのでDP＆DQを計算しておく）
-                    var dp = rsaDPExp.copy();
+                    var d = rsaD.copy();
                     var q = rsaQ.copy();
                     var p = rsaP.copy();
                     // BigInteger reads little-endian two's complement, so a leading zero is added
                     // to keep the value positive and then the bytes are reversed.
-                    dp = convertMpintPositive(dp);
+                    d = convertMpintPositive(d);
                     p = convertMpintPositive(p);
                     q = convertMpintPositive(q);
-                    Array.Reverse(dp);
+                    Array.Reverse(d);
                     Array.Reverse(p);
                     Array.Reverse(q);
                     // DP = D mod (P-1) and DQ = D mod, which the CSP needs alongside P, Q
                     // and InverseQ. For example, D=7 and P=5 give DP=3.
-                    this.RSAParameters.DP = (new BigInteger(dp) % (new BigInteger(p) - 1)).ToByteArray();
-                    this.RSAParameters.DQ = (new BigInteger(dp) % (new BigInteger(q) - 1)).ToByteArray();
+                    this.RSAParameters.DP = (new BigInteger(d) % (new BigInteger(p) - 1)).ToByteArray();
+                    this.RSAParameters.DQ = (new BigInteger(d) % (new BigInteger(q) - 1)).ToByteArray();
                     // ToByteArray returns little-endian bytes, with a sign byte when the top bit is
                     // set and no leading zeros, so each is cut or zero-filled to the length of P or Q
                     // that the CSP needs, then reversed to the big-endian order RSAParameters expects.
@@ -328,9 +327,9 @@ namespace jp.torlatix.app.tunnel.ssh
         {
             if ((bytes[0] & 0x80) == 0x80)
             { //マスクビットが立ってたら増やして、０で開始したことにして突っ込む。
-                byte[] newIen = new byte[bytes.Length + 1];
-                Buffer.BlockCopy(bytes, 0, newIen, 1, bytes.Length);
-                bytes = newIen;
+                byte[] newBytes = new byte[bytes.Length + 1];
+                Buffer.BlockCopy(bytes, 0, newBytes, 1, bytes.Length);
+                bytes = newBytes;
             }
             return bytes;
         }
