@@ -55,7 +55,7 @@ namespace jp.torlatix.app.tunnel.setting
             }
         }
 
-        #region ManeKyo
+        #region SettingMergable
         public DisplaySetting copy()
         {
             var instance = new DisplaySetting();

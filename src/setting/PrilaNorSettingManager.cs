@@ -165,7 +165,7 @@ namespace jp.torlatix.app.tunnel.setting
             }
         }
 
-        #region ManeKyo
+        #region SettingMergable
         /// <summary>
         /// Each copy reads both settings through the getters, so this instance's files are loaded
         /// first if they are not already.

@@ -94,7 +94,7 @@ namespace jp.torlatix.app.tunnel.setting
             }
         }
 
-        #region ManeKyo
+        #region SettingMergable
         public TransferProfileSetting copy()
         {
             // The new collection shares the same TransferProfile objects; only the list itself is
