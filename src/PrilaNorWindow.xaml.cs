@@ -35,7 +35,7 @@ namespace jp.torlatix.app.tunnel
 		{
 			TransferInformationGridView.Columns.Clear();
 			var list = PrilaNorSettingManager.Instance.DisplaySetting.TransferInformationDisplayColumnList;
-			foreach(TransferInformationDisplayColumn column in TransferInformationDisplayColumn.GetValues(typeof(TransferInformationDisplayColumn)))
+			foreach(TransferInformationDisplayColumn column in Enum.GetValues(typeof(TransferInformationDisplayColumn)))
 			{
 				if(list.Count == 0 || list.Contains(column))
 				{
