@@ -97,8 +97,7 @@ namespace jp.torlatix.app.tunnel.ssh
                     if (line == "---- END SSH2 ENCRYPTED PRIVATE KEY ----")
                     {
                         //秘密鍵本体解釈。
-                        String secKeyIgnoredEOL = strBrdr.ToString();
-                        fileBinary = Convert.FromBase64String(secKeyIgnoredEOL);
+                        fileBinary = Convert.FromBase64String(strBrdr.ToString());
                         break;
                     }
                     else
@@ -314,8 +313,7 @@ namespace jp.torlatix.app.tunnel.ssh
                 {
                     throw new PrilaNorException(String.Format("未サポートの秘密鍵アルゴリズムです。報告があればサポートできるかも？[{0}]", this.SSHPublicKeyType));
                 }
-                var blob = SSHStream.generateSSHFragment(keyParameters);
-                this.SignatureBlob = blob; //ここで出来てるやつらを実際にパース場所に格納。
+                this.SignatureBlob = SSHStream.generateSSHFragment(keyParameters); //ここで出来てるやつらを実際にパース場所に格納。
             }
 
         }
@@ -431,8 +429,7 @@ namespace jp.torlatix.app.tunnel.ssh
                 throw new PrilaNorException("未サポートの公開鍵タイプです。");
             }
             byte[][] keys = new byte[][] { Encoding.UTF8.GetBytes(this.SSHPublicKeyType), sig };
-            var blob = SSHStream.generateSSHFragment(keys);
-            return blob;
+            return SSHStream.generateSSHFragment(keys);
         }
 
         /// <summary>
