@@ -70,12 +70,12 @@ namespace jp.torlatix.app.tunnel.ssh
                     throw new PrilaNorException("コメント行が見つかりませんでした。コメントがない場合でも行は必要です。");
                 }
                 var tmpStr = line.Substring("Comment: ".Length);
-                StringBuilder strBrdr = new StringBuilder();
+                StringBuilder strBuilder = new StringBuilder();
                 // A trailing backslash continues the comment onto the next line; each continuation
                 // is joined with CRLF and the backslash dropped.
                 while (tmpStr.EndsWith(@"\"))
                 {
-                    strBrdr.Append(tmpStr.Substring(0, tmpStr.Length - @"\".Length) + "\r\n");
+                    strBuilder.Append(tmpStr.Substring(0, tmpStr.Length - @"\".Length) + "\r\n");
                     line = secReader.ReadLine();
                     if (line == null)
                     {
@@ -85,11 +85,11 @@ namespace jp.torlatix.app.tunnel.ssh
                 }
                 // When the file ends inside a continued comment, line is null here and Append adds
                 // nothing.
-                strBrdr.Append(line == null ? null : tmpStr);
-                this.Comment = strBrdr.ToString();
+                strBuilder.Append(line == null ? null : tmpStr);
+                this.Comment = strBuilder.ToString();
 
                 //秘密鍵本体を下部で加工して取得。
-                strBrdr = new StringBuilder();
+                strBuilder = new StringBuilder();
                 // Body lines are concatenated without line breaks so the whole block decodes as
                 // one Base64 string.
                 while ((line = secReader.ReadLine()) != null)
@@ -97,12 +97,12 @@ namespace jp.torlatix.app.tunnel.ssh
                     if (line == "---- END SSH2 ENCRYPTED PRIVATE KEY ----")
                     {
                         //秘密鍵本体解釈。
-                        fileBinary = Convert.FromBase64String(strBrdr.ToString());
+                        fileBinary = Convert.FromBase64String(strBuilder.ToString());
                         break;
                     }
                     else
                     {
-                        strBrdr.Append(line);
+                        strBuilder.Append(line);
                         continue;
                     }
                 }
