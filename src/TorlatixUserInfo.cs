@@ -220,7 +220,7 @@ namespace jp.torlatix.app.tunnel
         /// </summary>
         private static bool invokeDialog(Func<bool> r)
         {
-            return (bool)App.Current.Dispatcher.Invoke(r);
+            return App.Current.Dispatcher.Invoke(r);
         }
 
         public void showMessage(string message)
